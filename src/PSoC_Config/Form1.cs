@@ -210,7 +210,7 @@ namespace PSoC_Config
                     }
                     // 2: Send data packet. 
                     //    Additionally, handle >32 byte packets.
-                    if (str.Length > 20 && !result)
+                    if (str.Length > 64)
                     {
                         line = str.Substring(20, 4);
                         for (int i = 0; i < 2; i++)
