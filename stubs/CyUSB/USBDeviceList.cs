@@ -22,7 +22,7 @@ namespace CyUSB
         private readonly List<CyUSBDevice> _devices = new List<CyUSBDevice>();
         private readonly App_PnP_Callback _callback;
         private readonly SynchronizationContext _context;
-        private readonly Timer _watcher;
+        private readonly Timer _watcher; // held so that the watch goes on
         private List<string> _seen;
         private int _lastHandle;
 
