@@ -241,7 +241,7 @@ namespace PSoC_Config
                     }
                     else
                     {
-                        result = SendBootLoaderPacket(ref xferBuf, 64);
+                        result &= SendBootLoaderPacket(ref xferBuf, 64);
                     }
                 }
                 catch

@@ -1,5 +1,6 @@
 // Stand-in for a USB bootloader device behind the CyUSB library: it takes every packet sent OUT,
-// and each IN transfer returns a 64-byte status packet whose byte 1 is 0x20 (OK).
+// and each IN transfer returns a 64-byte status packet whose byte 1 is 0x20 (OK), or 0x00 when
+// the last packet was a write (0x39) whose byte 45 is not the low byte of the sum of bytes 0-44.
 using System;
 
 namespace CyUSB
@@ -14,6 +15,7 @@ namespace CyUSB
             FriendlyName = parts.Length > 2 ? parts[2] : "";
             Line = line;
             Handle = handle;
+            BulkInEndPt = new CyBulkEndPoint(BulkOutEndPt);
         }
 
         internal string Line { get; private set; }
@@ -22,28 +24,39 @@ namespace CyUSB
         public string FriendlyName { get; private set; }
         public ushort VendorID { get; private set; }
         public ushort ProductID { get; private set; }
-        public CyBulkEndPoint BulkOutEndPt { get; } = new CyBulkEndPoint(false);
-        public CyBulkEndPoint BulkInEndPt { get; } = new CyBulkEndPoint(true);
+        public CyBulkEndPoint BulkOutEndPt { get; } = new CyBulkEndPoint(null);
+        public CyBulkEndPoint BulkInEndPt { get; }
     }
 
     public class CyBulkEndPoint
     {
-        private readonly bool _in;
+        // For the IN endpoint, the OUT endpoint whose last packet it answers.
+        private readonly CyBulkEndPoint _outEndPt;
+        private bool _lastPacketOk = true;
 
-        internal CyBulkEndPoint(bool isIn)
+        internal CyBulkEndPoint(CyBulkEndPoint outEndPt)
         {
-            _in = isIn;
+            _outEndPt = outEndPt;
         }
 
         public uint TimeOut { get; set; }
 
         public bool XferData(ref byte[] buf, ref int len)
         {
-            if (_in)
+            if (_outEndPt != null)
             {
                 Array.Clear(buf, 0, buf.Length);
-                buf[1] = 0x20;
+                buf[1] = (byte)(_outEndPt._lastPacketOk ? 0x20 : 0x00);
                 len = Math.Min(64, buf.Length);
+            }
+            else
+            {
+                int sum = 0;
+                for (int i = 0; i < 45 && i < len; i++)
+                {
+                    sum += buf[i];
+                }
+                _lastPacketOk = len < 46 || buf[1] != 0x39 || buf[45] == (byte)sum;
             }
             return true;
         }

@@ -188,6 +188,11 @@ namespace PSoC_Config.Tests
                 AssertWritePacket(packets[1], 2, 0, Enumerable.Range(0, 32).Select(b => (byte)b).ToArray());
                 AssertWritePacket(packets[2], 2, 1, Enumerable.Range(32, 32).Select(b => (byte)b).ToArray());
                 CollectionAssert.AreEqual(Enumerable.Range(0, 32).Select(b => (byte)b).ToArray(), packets[3].Take(32).ToArray());
+
+                // A write packet whose checksum the device refuses fails the download, though the next packet passes.
+                File.WriteAllLines(dld, new[] { "FF390000000000000000" + data.Substring(0, 44), "FF380001020304050607" });
+                Call(form, "LoadDldFile", dld);
+                Assert.AreEqual("Download failed.", Status(form));
             }
         }
 
