@@ -2,6 +2,7 @@
 // and each IN transfer returns a 64-byte status packet whose byte 1 is 0x20 (OK), or 0x00 when
 // the last packet was a write (0x39) whose byte 45 is not the low byte of the sum of bytes 0-44.
 using System;
+using System.Linq;
 
 namespace CyUSB
 {
@@ -51,12 +52,7 @@ namespace CyUSB
             }
             else
             {
-                int sum = 0;
-                for (int i = 0; i < 45 && i < len; i++)
-                {
-                    sum += buf[i];
-                }
-                _lastPacketOk = len < 46 || buf[1] != 0x39 || buf[45] == (byte)sum;
+                _lastPacketOk = len < 46 || buf[1] != 0x39 || buf[45] == (byte)buf.Take(45).Sum(b => b);
             }
             return true;
         }
