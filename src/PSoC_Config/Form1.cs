@@ -73,8 +73,7 @@ namespace PSoC_Config
 
         private void AboutMenuItem_Click(object sender, EventArgs e)
         {
-            string str = Util.Assemblies;
-            MessageBox.Show(str + "", Text);
+            MessageBox.Show(Util.Assemblies, Text);
         }
 
         #endregion
