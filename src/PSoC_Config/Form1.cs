@@ -247,7 +247,7 @@ namespace PSoC_Config
                 {
                     String errMsg = "Unable to send data: " + Path.GetFileName(fileName);
                     MessageBox.Show(errMsg, "Download Error!");
-                    MessageBox.Show(str.Substring(0, str.Length), "Data packet in question.");
+                    MessageBox.Show(str, "Data packet in question.");
                     result = false;
                     break;
                 }
