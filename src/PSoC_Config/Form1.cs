@@ -97,7 +97,7 @@ namespace PSoC_Config
             while (i < _usbDevices.Count)
             {
                 var dev = _usbDevices[i] as CyUSBDevice;
-                strID = "VID_" + $"{dev.VendorID:X4}" + "&PID_" + $"{dev.ProductID:X4}";
+                strID = $"VID_{dev.VendorID:X4}&PID_{dev.ProductID:X4}";
                 DataBox.Text += strID + " , " + dev.FriendlyName + "\r\n";
                 ++i;
             }
