@@ -165,7 +165,7 @@ namespace PSoC_Config
             string curLine;
 
             // Read file data into array.
-            var file = new System.IO.StreamReader(fileName);
+            var file = new StreamReader(fileName);
             while ((curLine = file.ReadLine()) != null)
             {
                 arrLines.Add(curLine);
